@@ -131,65 +131,6 @@ namespace MdbConverter
             return tableNames;
         }
 
-        private Boolean isObsoleteTable(String tableName)
-        {
-            // When skipObsolete is false, no table counts as obsolete. The prefix ignores case,
-            // e.g. "ZZZOBSOLETE_Old" matches.
-            return skipObsolete && tableName.StartsWith("zzzObsolete", StringComparison.InvariantCultureIgnoreCase);
-        }
-
-        /// <summary>
-        /// Tests for all tablenames that start with MSys or INFOMAPPING.
-        /// </summary>
-        /// <param name="tableName">Name of the Table</param>
-        /// <returns>True if the table is a system table.</returns>
-        private Boolean isSystemTable(String tableName)
-        {
-            // "MSys" must match with exact case, while INFOMAPPING matches in any case.
-            return tableName.StartsWith("MSys") || tableName.StartsWith("INFOMAPPING", StringComparison.InvariantCultureIgnoreCase);
-        }
-        /// <summary>
-        /// Filter table contents after load to exclude obsolete records, i.e. rows whose
-        /// RunName or StandardName (or TableName in ProfileMasterTable) starts with zzzObsolete.
-        /// </summary>
-        private void ExcludeObsoleteData()
-        {
-            foreach (DataTable table in ds.Tables)
-            {
-                // Only string-typed columns are filtered, because the LIKE expression is meant for
-                // text.
-                if (table.Columns.Contains("RunName") && table.Columns["RunName"].DataType.ToString() == "System.String")
-                {
-                    // Select returns an array, so removing rows does not disturb this loop. Remove
-                    // drops the rows outright instead of marking them deleted.
-                    foreach (DataRow row in table.Select("RunName LIKE 'zzzObsolete%'"))
-                    {
-                        table.Rows.Remove(row);
-                    }
-                }
-
-                // A row already removed by the RunName filter is not found again here.
-                if (table.Columns.Contains("StandardName") && table.Columns["StandardName"].DataType.ToString() == "System.String")
-                {
-                    foreach (DataRow row in table.Select("StandardName LIKE 'zzzObsolete%'"))
-                    {
-                        table.Rows.Remove(row);
-                    }
-                }
-
-                // The TableName column is filtered only in ProfileMasterTable; in other tables it
-                // is left alone.
-                if ((table.TableName == "ProfileMasterTable") &&
-                    table.Columns.Contains("TableName") &&
-                    table.Columns["TableName"].DataType.ToString() == "System.String")
-                {
-                    foreach (DataRow row in table.Select("TableName LIKE 'zzzObsolete%'"))
-                    {
-                        table.Rows.Remove(row);
-                    }
-                }
-            }
-        }
         #endregion
     }
 }

@@ -15,7 +15,7 @@ namespace MdbConverter
 	{
 		public static readonly string defaultSQLServer = "(LocalDB)\\AdvanceSteel2027";
 		private static string connectionStringNoDb = @"Data Source=" + defaultSQLServer + @";Initial Catalog=master;Integrated Security=True";
-		private static string connectionStringWithDb = @"Data Source=" + defaultSQLServer + @";AttachDBFileName={1};Initial Catalog={0};Integrated Security=True;";
+		internal static string connectionStringWithDb = @"Data Source=" + defaultSQLServer + @";AttachDBFileName={1};Initial Catalog={0};Integrated Security=True;";
 		private string connectionString;
 
 		public SQLServerConverter(string _dbPath, DataSet _sourceDataset)

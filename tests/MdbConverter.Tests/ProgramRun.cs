@@ -1,0 +1,54 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace MdbConverter.Tests
+{
+    /// <summary>
+    /// Runs MdbConverter as a process, the way a user runs it, in a temporary folder of its own.
+    /// </summary>
+    public sealed class ProgramRun : IDisposable
+    {
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "mdbconv-" + Guid.NewGuid().ToString("N"));
+
+        public ProgramRun()
+        {
+            Directory.CreateDirectory(Folder);
+        }
+
+        /// <summary>Copies tests/data/name into the folder and returns its new path.</summary>
+        public string CopySample(string name, string newName = null)
+        {
+            string data = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "data", name);
+            string target = Path.Combine(Folder, newName ?? name);
+            File.Copy(data, target);
+            return target;
+        }
+
+        public string PathOf(string name)
+        {
+            return Path.Combine(Folder, name);
+        }
+
+        /// <summary>Runs the program with args and returns its exit code and what it wrote.</summary>
+        public (int ExitCode, string Output) Run(params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Folder };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MdbConverter.dll"));
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            using (Process process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output + error.Result);
+            }
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}

@@ -1,6 +1,12 @@
 using System;
+using System.Data;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using Xunit;
+
+// The jobs share the SqlClient stand-in's list of attached databases and the console.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MdbConverter.Tests
 {
@@ -43,6 +49,18 @@ namespace MdbConverter.Tests
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return (process.ExitCode, output + error.Result);
+            }
+        }
+
+        /// <summary>Runs a query on a SQLite file (an .mdf is one here too) and returns its rows.</summary>
+        public static DataTable Query(string file, string sql)
+        {
+            using (var conn = new SQLiteConnection("Data Source=" + file))
+            using (var adapter = new SQLiteDataAdapter(sql, conn))
+            {
+                var result = new DataTable();
+                adapter.Fill(result);
+                return result;
             }
         }
 

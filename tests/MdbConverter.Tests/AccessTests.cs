@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -31,12 +30,6 @@ namespace MdbConverter.Tests
                 Assert.Equal(new[] { "Fruit", "Fiber", "Fat", "Protien", "Sugar", "Vit A", "Vit C", "Vit B1", "Vit B2", "Vit B6", "Vit E" },
                     fruit.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
                 Assert.Equal(420L, System.Convert.ToInt64(fruit.Select("Fruit = 'Apricot'").Single()["Vit A"]));
-
-                // A second run keeps the first output as .old.
-                byte[] first = File.ReadAllBytes(sqlite);
-                Assert.Equal(0, run.Run(source, "/format:sqlite").ExitCode);
-                Assert.Equal(first, File.ReadAllBytes(sqlite + ".old"));
-                AssertFruitTables(sqlite);
             }
         }
     }

@@ -23,10 +23,10 @@ namespace MdbConverter.Tests
         }
 
         /// <summary>Copies tests/data/name into the folder and returns its new path.</summary>
-        public string CopySample(string name, string newName = null)
+        public string CopySample(string name)
         {
             string data = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "data", name);
-            string target = Path.Combine(Folder, newName ?? name);
+            string target = Path.Combine(Folder, name);
             File.Copy(data, target);
             return target;
         }

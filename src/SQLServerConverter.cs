@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -118,10 +119,10 @@ namespace MdbConverter
 					// the database open during the detach.
 					SqlConnection.ClearPool(conn);
 					DbCommand command = conn.CreateCommand();
-					// OFFLINE then SINGLE_USER WITH ROLLBACK IMMEDIATE end other sessions before
-					// sp_detach_db, which fails while users are connected.
-					command.CommandText = string.Format("ALTER DATABASE [{0}] SET OFFLINE;" +
-														"\nALTER DATABASE [{0}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;" +
+					// SINGLE_USER WITH ROLLBACK IMMEDIATE ends other sessions, such as a pooled one, so
+					// OFFLINE does not wait and sp_detach_db, which fails while users are connected, runs.
+					command.CommandText = string.Format("ALTER DATABASE [{0}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;" +
+														"\nALTER DATABASE [{0}] SET OFFLINE;" +
 														"\nEXEC dbo.sp_detach_db @dbname = N'{0}'", dbName);
 					command.ExecuteNonQuery();
 					return true;
@@ -210,14 +211,14 @@ namespace MdbConverter
 							// quoted strings with single quotes doubled.
 							if (isStandardType)
 							{
-								// The default text comes from the current culture's ToString, so a
-								// decimal comma in a real default would make invalid SQL.
-								constrainsStatements.AppendFormat("\nALTER TABLE {0} ADD CONSTRAINT [DF_{0}_{1}]  DEFAULT ({2}) FOR [{1}];"
-									, table.TableName, table.Columns[i].ColumnName, table.Columns[i].DefaultValue);
+								// The default text is written in the invariant culture, so a real
+								// default keeps its decimal point.
+								constrainsStatements.AppendFormat("\nALTER TABLE [{0}] ADD CONSTRAINT [DF_{0}_{1}]  DEFAULT ({2}) FOR [{1}];"
+									, table.TableName, table.Columns[i].ColumnName, Convert.ToString(table.Columns[i].DefaultValue, CultureInfo.InvariantCulture));
 							}
 							else
 							{
-								constrainsStatements.AppendFormat("\nALTER TABLE {0} ADD CONSTRAINT [DF_{0}_{1}]  DEFAULT ('{2}') FOR [{1}];"
+								constrainsStatements.AppendFormat("\nALTER TABLE [{0}] ADD CONSTRAINT [DF_{0}_{1}]  DEFAULT ('{2}') FOR [{1}];"
 								, table.TableName, table.Columns[i].ColumnName, Convert.ToString(table.Columns[i].DefaultValue)?.Replace("'", "''"));
 							}
 						}

@@ -71,6 +71,12 @@ namespace MdbConverter
                 catch (Exception ex)
                 {
                     transaction.Rollback();
+                    // The rollback took back the rows that the first pass inserted and marked
+                    // Unchanged, so they are marked Added again for the retry.
+                    foreach (DataRow row in table.Rows)
+                    {
+                        if (row.RowState == DataRowState.Unchanged) row.SetAdded();
+                    }
                     //probably foreign key constraint voiolation
                     // let's now try to insert the rows one by one
                     // the violateing rows will be ignored
@@ -161,8 +167,8 @@ namespace MdbConverter
                     ret = ("BIT");
                     break;
                 default:
-                    // This names the runtime type of the Type object, not the column's data type.
-                    ret = col.DataType.GetType().ToString();
+                    // An unmapped type keeps its short name, for example "Guid" or "Byte[]".
+                    ret = col.DataType.Name;
                     break;
             }
             return ret;

@@ -35,7 +35,13 @@ namespace MdbConverter.Tests
             using (var run = new ProgramRun())
             {
                 string path = run.PathOf("parts.sqlite");
-                new SQLiteConverter(path, PartsDataSet("parts")).convert();
+                DataSet ds = PartsDataSet("parts");
+                // A key column of an unmapped type, and a last row whose repeated key fails the insert.
+                ds.Tables["Parts"].Columns.Add("Key", typeof(Guid));
+                ds.EnforceConstraints = false;
+                ds.Tables["Parts"].Rows.Add(3, "Washer", 1m, new DateTime(2021, 1, 1), true);
+                ds.AcceptChanges();
+                new SQLiteConverter(path, ds).convert();
 
                 DataTable parts = ProgramRun.Query(path, "SELECT * FROM [Parts] ORDER BY Id");
                 Assert.Equal(3, parts.Rows.Count);

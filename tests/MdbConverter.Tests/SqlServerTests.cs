@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -25,7 +26,20 @@ namespace MdbConverter.Tests
             using (var run = new ProgramRun())
             {
                 string mdf = run.PathOf("parts.mdf");
-                new SQLServerConverter(mdf, SQLiteConverterTests.PartsDataSet("parts")).convert();
+                DataSet ds = SQLiteConverterTests.PartsDataSet("parts");
+                // Defaults on a table whose name has a space, and a fractional one under a decimal comma.
+                ds.Tables["Order Lines"].Columns["Quantity"].DefaultValue = 1;
+                ds.Tables["Parts"].Columns["Price"].DefaultValue = 0.5m;
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    new SQLServerConverter(mdf, ds).convert();
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
                 Assert.Equal(0, run.Run(mdf).ExitCode);
 
                 string sqlite = run.PathOf("parts.sqlite");
@@ -152,7 +166,7 @@ namespace MdbConverter.Tests
             Assert.Equal("CREATE TABLE [T] (\n\t[Id] int IDENTITY(5,2) NOT NULL UNIQUE,\n\t[Code] nvarchar(20) UNIQUE,\n\t[Memo] nvarchar(max),"
                 + "\n\t[Small] smallint NOT NULL,\n\t[Big] bigint,\n\t[When] datetime,\n\t[Single] real,\n\t[Double] float,\n\t[Decimal] decimal(18, 6),"
                 + "\n\t[Boolean] bit,\n\t[Byte] tinyint,\n\t[Guid] nvarchar(max),\n\tCONSTRAINT [PK_T] PRIMARY KEY ([Id])\n);\n"
-                + "\nALTER TABLE T ADD CONSTRAINT [DF_T_Code]  DEFAULT ('it''s') FOR [Code];\nALTER TABLE T ADD CONSTRAINT [DF_T_Big]  DEFAULT (7) FOR [Big];",
+                + "\nALTER TABLE [T] ADD CONSTRAINT [DF_T_Code]  DEFAULT ('it''s') FOR [Code];\nALTER TABLE [T] ADD CONSTRAINT [DF_T_Big]  DEFAULT (7) FOR [Big];",
                 SQLServerConverter.GetCreateTableSql(table));
 
             // A system database's name can't be taken, so an .mdf output renames the DataSet.

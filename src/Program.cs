@@ -13,7 +13,7 @@ namespace MdbConverter
         /// <param name="formatSpecList"></param>
         /// <param name="mdbPath"></param>
         /// <param name="outputDbs"></param>
-        static void GetOuputDbs(List<string> formatSpecList, string mdbPath, ref List<string> outputDbs)
+        static void GetOutputDbs(List<string> formatSpecList, string mdbPath, ref List<string> outputDbs)
         {
             // Unknown format names are ignored. A repeated name adds its file only once.
             foreach (string s in formatSpecList)
@@ -98,7 +98,7 @@ namespace MdbConverter
                 // "a.mdb" becomes "a.log".
                 initializeLogging(Path.ChangeExtension(mdbPath,"log"));
                 List<string> output = new List<string>();
-                GetOuputDbs(lstFormatSpec, mdbPath, ref output);
+                GetOutputDbs(lstFormatSpec, mdbPath, ref output);
                 IDbReader reader = DbReaderFactory.GetReader(mdbPath, skipObsolete);
 
                 foreach (string outputDb in output)

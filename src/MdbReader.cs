@@ -115,11 +115,9 @@ namespace MdbConverter
             // Columns are: TABLE_CAT, TABLE_SCHEM, TABLE_NAME, TABLE_TYPE
             foreach (DataRow dr in ConnectionManager.Instance.getOpenConnection(dbPath).GetSchema("Tables").Rows)
             {
-                // store the Item array for easier reading
-                object[] arr = dr.ItemArray;
                 // The cast requires TABLE_NAME to be a non-null string; a DBNull value throws
                 // here.
-                string tableName = (string)arr[2]; // the third field is the table name
+                string tableName = (string)dr["TABLE_NAME"];
     
                 // add to the resultset if this is neither a system table nor an obsolete table that is to be skipped
                 if (!this.isSystemTable(tableName) && ! this.isObsoleteTable(tableName))

@@ -263,14 +263,14 @@ namespace MdbConverter
 			// A relations table with no columns means there is nothing to relate.
 			if (dt.Columns.Count == 0) return;
 
-			DataRow[]_foundRows = dt.Select("[TypeProperty]='Relations'");
+			DataRow[] foundRows = dt.Select("[TypeProperty]='Relations'");
 
 			string statement;
 			using (SqlConnection conn = new SqlConnection(connectionString))
 			{
 				conn.Open();
 				statement = string.Empty;
-				foreach (var dr in _foundRows)
+				foreach (var dr in foundRows)
 				{
 					// Only relations within this database are created; rows with ReferToDb set
 					// point elsewhere.
@@ -286,8 +286,8 @@ namespace MdbConverter
 							// brackets it again.
 							referToTable = referToTable.TrimStart(new char[1] { '[' });
 							referToTable = referToTable.TrimEnd(new char[1] { ']' });
-							string _template = @"ALTER TABLE [dbo].[{0}] WITH CHECK ADD CONSTRAINT[FK_dbo.{0}_{3}_dbo.{1}_{2}] FOREIGN KEY([{3}]) REFERENCES[dbo].[{1}] ([{2}])";
-							statement = string.Format(_template, tableName, referToTable, (dr["ReferToBindedColumn"] as string), (dr["ColumnName"] as string));
+							string template = @"ALTER TABLE [dbo].[{0}] WITH CHECK ADD CONSTRAINT[FK_dbo.{0}_{3}_dbo.{1}_{2}] FOREIGN KEY([{3}]) REFERENCES[dbo].[{1}] ([{2}])";
+							statement = string.Format(template, tableName, referToTable, (dr["ReferToBindedColumn"] as string), (dr["ColumnName"] as string));
 							var command = new SqlCommand(statement, conn);
 							try
 							{

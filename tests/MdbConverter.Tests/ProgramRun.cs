@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
-// The jobs share the SqlClient stand-in's list of attached databases and the console.
+// The tests share the SqlClient stand-in's list of attached databases and the console.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MdbConverter.Tests

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MdbConverter.Tests
 {
-    /// <summary>The .mdf jobs. Here an .mdf is the SqlClient stand-in's SQLite file.</summary>
+    /// <summary>Conversions to and from .mdf. Here an .mdf is the SqlClient stand-in's SQLite file.</summary>
     public class SqlServerTests
     {
         [Fact]
